@@ -100,9 +100,9 @@ static class Program
     {
         var st = Store.Load<State>("state.json");
         var failures = new List<string>();
-        // force: true restores machine values without checking the user. includeUser: false leaves
-        // user-hive entries for the step below.
-        try { failures.AddRange(Handler.Restore(new MachineOnlyRegistry(), st, includeUser: false, force: true)); }
+        // restoreMachine: true restores machine values without checking the user. restoreUser: false
+        // leaves user-hive entries for the step below.
+        try { failures.AddRange(Handler.Restore(new MachineOnlyRegistry(), st, restoreUser: false, restoreMachine: true)); }
         catch (Exception ex) { Log.Instance.Error("machine restore failed", ex); failures.Add("machine"); }
         try { BrowserPolicies.ClearLeftoverRestrictions(); }
         catch (Exception ex) { Log.Instance.Error("machine leftover clear failed", ex); failures.Add("machine-leftover"); }
@@ -120,7 +120,7 @@ static class Program
             try
             {
                 var reg = new WinRegistry(acc.Sid, sessions, cfg.UserName);
-                failures.AddRange(Handler.Restore(reg, st, includeUser: true, force: false));
+                failures.AddRange(Handler.Restore(reg, st, restoreUser: true, restoreMachine: false));
                 // Locks that match the player are cleared after the snapshot restore has run.
                 Policy.ClearMatchingUserLocks(reg);
             }

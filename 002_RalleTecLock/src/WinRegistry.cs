@@ -79,7 +79,7 @@ internal sealed class WinRegistry : IRegistry
 
         var hasSession = sessions.UserHasSession(sid, userName);
 
-        if (Hive.ShouldWaitForLiveHive(mounted: false, hasSession))
+        if (Hive.ShouldWaitForLiveHive(alreadyMounted: false, hasSession))
         {
             log.Info($"waiting for live HKU hive for {sid} (session is active; not loading NTUSER.DAT)");
 
@@ -101,7 +101,7 @@ internal sealed class WinRegistry : IRegistry
 
         // Loading NTUSER.DAT while the account has a session would conflict with the live hive, so
         // it is refused.
-        if (!Hive.CanLoad(mounted: false, hasSession))
+        if (!Hive.CanLoad(alreadyMounted: false, hasSession))
         {
             log.Info($"skip RegLoadKey for {sid}: account has an active or disconnected session");
             throw new InvalidOperationException("RalleTec session is still active or disconnected; not loading NTUSER.DAT");

@@ -87,7 +87,7 @@ public sealed class Handler
         if (!cfg.Enabled) { fail = Fail("session lock service is disabled"); return null; }
 
         var (acc, resolved, _, err) = Target.Resolve(cfg, acct);
-        if (acc != null && resolved && !string.IsNullOrEmpty(acc.Sid))
+        if (acc != null && (resolved || cfg.Sid != acc.Sid) && !string.IsNullOrEmpty(acc.Sid))
         {
             cfg.Sid = acc.Sid;
             if (!string.IsNullOrEmpty(acc.Name)) cfg.UserName = acc.Name;
@@ -194,7 +194,7 @@ public sealed class Handler
         var mismatched = 0;
         foreach (var op in plan)
         {
-            try { var v = reg.Read(op); if ((v == null ? (object?)null : v.ToString()) != (op.Value?.ToString())) mismatched++; }
+            try { var v = reg.Read(op); if (v?.ToString() != op.Value?.ToString()) mismatched++; }
             catch { mismatched++; }
         }
         return new JsonObject

@@ -9,7 +9,6 @@ sealed class MemRegistry : IRegistry
 {
     public readonly Dictionary<string, object> Values = new();
     public readonly HashSet<string> FailSet = new();
-    public bool HiveMissing;
 
     public object? Read(Op op) => Values.GetValueOrDefault(Policy.Id(op.Hive, op.Key, op.Name));
 
@@ -22,7 +21,7 @@ sealed class MemRegistry : IRegistry
 
     public void Delete(Op op) => Values.Remove(Policy.Id(op.Hive, op.Key, op.Name));
 
-    public IDisposable EnterHive() => HiveMissing ? throw new InvalidOperationException("hive not mounted") : new Scope();
+    public IDisposable EnterHive() => new Scope();
 
     public object? Get(string hive, string key, string name) => Values.GetValueOrDefault(Policy.Id(hive, key, name));
 

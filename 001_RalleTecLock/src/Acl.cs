@@ -50,7 +50,8 @@ public static class Acl
             return false;
         }
 
-        if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp)
+        // Plain http only to this machine, where the key and verifiers never cross the network.
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
         {
             return false;
         }

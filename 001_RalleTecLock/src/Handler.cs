@@ -159,8 +159,6 @@ public sealed class Handler
         if (action == "unlock")
         {
             if (Tokens.ParseKey(cfg.HmacKeyHex) == null) return Fail("Session locks not enrolled yet — enroll from the admin account");
-            if (req.ContainsKey("customer")) st.CustomerSession = Flag(req, "customer");
-            else st.CustomerSession = false;
             Grant grant;
             if (!string.IsNullOrEmpty(token))
             {
@@ -180,6 +178,8 @@ public sealed class Handler
             else if (!string.IsNullOrEmpty(password) || !string.IsNullOrEmpty(code))
                 return Fail("unlock refused: wrong staff code or admin password");
             else return Fail("unlock refused: token, staff code or admin password required");
+            if (req.ContainsKey("customer")) st.CustomerSession = Flag(req, "customer");
+            else st.CustomerSession = false;
             st.Grants.Add(grant);
             saveState();
             locked = EffectiveLocked();
@@ -228,6 +228,7 @@ public sealed class Handler
     {
         var failed = new List<string>();
         var plan = Policy.Plan(locked);
+        st.LastError = null;
 
         foreach (var o in plan.Where(o => o.Hive == "machine")) ApplyOne(o, failed);
         // HKCU via the loaded hive. Mount failures must not be reported as a clean apply.
@@ -246,7 +247,7 @@ public sealed class Handler
             if (string.IsNullOrEmpty(st.LastError)) st.LastError = Acl.CleanError(ex);
         }
 
-        // Keep the existing error when exactly the user values failed; otherwise report the count.
+        // Keep the mount error when exactly the user values failed; otherwise report the count.
         st.LastError = failed.Count > 0 ? (st.LastError != null && failed.Count == plan.Count(o => o.Hive == "user") ? st.LastError : $"could not write {failed.Count} value(s)") : null;
         cfg.LastError = st.LastError;
         saveState();
@@ -286,7 +287,7 @@ public sealed class Handler
     {
         if (enroller == null) return Fail("enroll is only available from the session-lock service");
         if (string.IsNullOrEmpty(password)) return Fail("Type the PC admin password");
-        if (!Acl.ValidEnrollServer(server)) return Fail("Server URL is missing or not http(s)");
+        if (!Acl.ValidEnrollServer(server)) return Fail("Server URL is missing or not https");
         if (string.IsNullOrEmpty(stationToken) || stationToken!.Length < 16)
             return Fail("This PC is not paired yet. Sign in as RalleTec, connect the station, then enroll.");
 

@@ -42,11 +42,12 @@ internal sealed class WinRegistry : IRegistry
     public IDisposable EnterHive()
     {
         // Only the outermost entry mounts the hive; nested entries share the same lease.
-        if (scope++ == 0)
+        if (scope == 0)
         {
             held = OpenOrLoad();
         }
 
+        scope++;
         return new Scope(this);
     }
 
@@ -420,7 +421,7 @@ internal sealed class HiveLease : IDisposable
 
         try
         {
-            Native.RegUnLoadKeyW(Native.HKEY_USERS, sid);
+            Native.Check(Native.RegUnLoadKeyW(Native.HKEY_USERS, sid), "RegUnLoadKey");
             log.Info($"unloaded hive for {sid}");
         }
         catch (Exception e)
@@ -437,7 +438,7 @@ internal sealed class WinSessions : ISessions
     private const int WTSActive = 0;
     private const int WTSConnected = 1;
     private const int WTSDisconnected = 4;
-    private const int WTSShadow = 6;
+    private const int WTSShadow = 3;
 
     /// <summary>
     /// Disconnected sessions still count, since their hive stays mounted.

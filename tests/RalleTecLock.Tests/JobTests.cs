@@ -35,6 +35,11 @@ public class JobTests
 
         Assert.Equal(Rig.Sid, body["sid"]!.GetValue<string>());
         Assert.Equal(Rig.Sid, rig.Cfg.Sid);
+
+        // The service's registry starts with no SID; a failed mount must not leave the hive entered.
+        var reg = new WinRegistry("", new NoSessions(), log: new NullLog());
+        Assert.Throws<InvalidOperationException>(() => reg.EnterHive());
+        Assert.Throws<InvalidOperationException>(() => reg.EnterHive());
     }
 
     [Fact]
@@ -180,6 +185,9 @@ public class JobTests
 
         Assert.Equal("unknown station", Enroll("wrong-token-00000001")["error"]!.GetValue<string>());
         Assert.Equal(key, rig.Cfg.HmacKeyHex);
+
+        var plain = rig.Send("enroll", new JsonObject { ["server"] = "http://lock.example.test/", ["stationToken"] = "station-token-00000001", ["password"] = "pc-admin-pw" });
+        Assert.StartsWith("Server URL", plain["error"]!.GetValue<string>());
     }
 
     static int FreePort()

@@ -244,7 +244,7 @@ public sealed class Handler
                 var id = Policy.Id(o.Hive, o.Key, o.Name);
                 if (!failed.Contains(id)) failed.Add(id);
             }
-            if (string.IsNullOrEmpty(st.LastError)) st.LastError = Acl.CleanError(ex);
+            st.LastError = Acl.CleanError(ex);
         }
 
         // Keep the mount error when exactly the user values failed; otherwise report the count.

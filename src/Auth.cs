@@ -259,12 +259,12 @@ public static class Scrypt
         }
     }
 
-    private static void QR(uint[] z, int z4, int z9, int z14, int z3)
+    private static void QR(uint[] z, int b, int a, int d, int c)
     {
-        z[z4] ^= Rot(z[z9] + z[z14], 7);
-        z[z3] ^= Rot(z[z4] + z[z9], 9);
-        z[z14] ^= Rot(z[z3] + z[z4], 13);
-        z[z9] ^= Rot(z[z14] + z[z3], 18);
+        z[b] ^= Rot(z[a] + z[d], 7);
+        z[c] ^= Rot(z[b] + z[a], 9);
+        z[d] ^= Rot(z[c] + z[b], 13);
+        z[a] ^= Rot(z[d] + z[c], 18);
     }
 
     private static uint Rot(uint x, int n)

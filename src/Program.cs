@@ -108,13 +108,13 @@ static class Program
         catch (Exception ex) { Log.Instance.Error("machine leftover clear failed", ex); failures.Add("machine-leftover"); }
         var sessions = new WinSessions();
         var accounts = new WinAccounts();
-        Account acc = null; string stErr = null;
-        try { (acc, _, _, stErr) = Target.Resolve(cfg, accounts); } catch (Exception ex) { stErr = Acl.CleanError(ex); }
+        Account acc = null; string targetErr = null;
+        try { (acc, _, _, targetErr) = Target.Resolve(cfg, accounts); } catch (Exception ex) { targetErr = Acl.CleanError(ex); }
         if (acc?.Sid != null) cfg.Sid = acc.Sid;
         bool hasSession = sessions.UserHasSession(cfg.Sid, cfg.UserName);
         // The user hive is rewritten only if it is already loaded, or if the profile exists and no
         // session is connected.
-        bool canRewriteUser = acc != null && stErr == null && Policy.ValidSid(acc.Sid) && (acc.HiveLoaded || (!hasSession && acc.ProfileExists));
+        bool canRewriteUser = acc != null && targetErr == null && Policy.ValidSid(acc.Sid) && (acc.HiveLoaded || (!hasSession && acc.ProfileExists));
         if (canRewriteUser)
         {
             try
@@ -128,7 +128,7 @@ static class Program
         }
         else if (st.Snapshot.Keys.Any(k => k.StartsWith("user|")))
         {
-            Log.Instance.Info("restore: skipped user hive (" + (stErr ?? (hasSession ? "session still connected" : "profile unavailable")) + ")");
+            Log.Instance.Info("restore: skipped user hive (" + (targetErr ?? (hasSession ? "session still connected" : "profile unavailable")) + ")");
             // Keeping a failure entry here makes the command return 1, which tells the admin that
             // user values are still pending.
             failures.Add("user-hive-unavailable");
@@ -173,7 +173,7 @@ static class Program
         if (r.TryGetProperty("station", out var t) && t.ValueKind == JsonValueKind.String) cfg.Station = t.GetString() ?? cfg.Station;
         // stationId overrides station and may arrive as a number or a string. A number such as 42
         // is stored as the text "42".
-        if (r.TryGetProperty("stationId", out var sid)) cfg.Station = sid.ValueKind != JsonValueKind.Number ? (sid.GetString() ?? cfg.Station) : sid.GetRawText();
+        if (r.TryGetProperty("stationId", out var stationId)) cfg.Station = stationId.ValueKind != JsonValueKind.Number ? (stationId.GetString() ?? cfg.Station) : stationId.GetRawText();
         if (r.TryGetProperty("adminAuth", out var aa)) cfg.AdminAuth = JsonNode.Parse(aa.GetRawText());
         if (r.TryGetProperty("staffAuth", out var sa)) cfg.StaffAuth = JsonNode.Parse(sa.GetRawText());
         if (acc?.Sid != null) cfg.Sid = acc.Sid;
@@ -333,9 +333,9 @@ sealed class LockService : ServiceBase
                 // The loop stops at the first newline, at end of stream, or when 8193 bytes have
                 // been read. A request longer than that is cut short and passed on as it stands.
                 while (total < buf.Length && (n = server.Read(buf, total, buf.Length - total)) > 0) { total += n; if (buf[total - 1] == 0x0A) break; }
-                string reqJson;
-                lock (gate) { reqJson = handler.HandleRaw(Encoding.UTF8.GetString(buf, 0, total).TrimEnd('\n')); }
-                var resp = Encoding.UTF8.GetBytes(reqJson + "\n");
+                string replyJson;
+                lock (gate) { replyJson = handler.HandleRaw(Encoding.UTF8.GetString(buf, 0, total).TrimEnd('\n')); }
+                var resp = Encoding.UTF8.GetBytes(replyJson + "\n");
                 server.Write(resp, 0, resp.Length); server.Flush(); server.WaitForPipeDrain();
                 try { Refresh.PolicyChanged(); } catch { }
             }
@@ -374,11 +374,11 @@ sealed class LockService : ServiceBase
 // Registry used while the player account is not resolved: every access fails.
 sealed class NullRegistry : IRegistry
 {
-    public IDisposable EnterHive() => new N();
+    public IDisposable EnterHive() => new Noop();
     public object Read(Op o) => throw new InvalidOperationException("player account not resolved yet");
     public void Set(Op o) => throw new InvalidOperationException("player account not resolved yet");
     public void Delete(Op o) => throw new InvalidOperationException("player account not resolved yet");
-    sealed class N : IDisposable { public void Dispose() { } }
+    sealed class Noop : IDisposable { public void Dispose() { } }
 }
 
 // Tells running apps and the shell to re-read policy/environment; best effort.

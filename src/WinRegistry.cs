@@ -31,10 +31,10 @@ internal sealed class WinRegistry : IRegistry
     public void SetSid(string sid) => this.sid = sid;
 
     // A key carrying a SymbolicLinkValue, or of link type, is treated as a link.
-    private static bool IsLink(nuint hive)
+    private static bool IsLink(nuint key)
     {
         var len = 0u;
-        return Native.RegQueryValueExW(hive, "SymbolicLinkValue", nint.Zero, out var type,
+        return Native.RegQueryValueExW(key, "SymbolicLinkValue", nint.Zero, out var type,
                    null, ref len) != Native.ERROR_FILE_NOT_FOUND
             || type == RegLink;
     }
@@ -151,17 +151,17 @@ internal sealed class WinRegistry : IRegistry
                 // Intermediate steps only need query, plus create-subkey when creating; the
                 // caller's access applies to the last step alone, and the 64-bit view is always
                 // forced.
-                int sam2 = (i == steps.Count - 1 ? sam : KeyQueryValue | (create ? KeyCreateSubKey : 0))
+                int stepSam = (i == steps.Count - 1 ? sam : KeyQueryValue | (create ? KeyCreateSubKey : 0))
                     | KeyQueryValue | KeyWow64_64Key;
 
                 // OpenLink opens a link key itself instead of following it, so IsLink below can
                 // inspect and refuse it.
-                int r = Native.RegOpenKeyExW(current, steps[i], OpenLink, sam2, out var next);
+                int r = Native.RegOpenKeyExW(current, steps[i], OpenLink, stepSam, out var next);
                 // Under HKU the first step is the SID root, which is never created here; machine
                 // paths may create from the first step.
                 if (r == Native.ERROR_FILE_NOT_FOUND && create && (hive == "machine" || i >= 1))
                 {
-                    Native.Check(Native.RegCreateKeyExW(current, steps[i], 0, null, 0, sam2, nint.Zero, out next, out _), "create " + steps[i]);
+                    Native.Check(Native.RegCreateKeyExW(current, steps[i], 0, null, 0, stepSam, nint.Zero, out next, out _), "create " + steps[i]);
                 }
                 else if (r == Native.ERROR_FILE_NOT_FOUND)
                 {
@@ -212,8 +212,8 @@ internal sealed class WinRegistry : IRegistry
         }
 
         using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
-        var hive = Open(op.Hive, op.Key, KeyQueryValue, false);
-        if (hive == 0)
+        var key = Open(op.Hive, op.Key, KeyQueryValue, false);
+        if (key == 0)
         {
             return null;
         }
@@ -221,7 +221,7 @@ internal sealed class WinRegistry : IRegistry
         try
         {
             var size = 0u;
-            int r = Native.RegQueryValueExW(hive, op.Name, 0, out var type, null, ref size);
+            int r = Native.RegQueryValueExW(key, op.Name, 0, out var type, null, ref size);
             if (r == Native.ERROR_FILE_NOT_FOUND)
             {
                 return null;
@@ -229,7 +229,7 @@ internal sealed class WinRegistry : IRegistry
 
             Native.Check(r, "query");
             var buf = new byte[size];
-            Native.Check(Native.RegQueryValueExW(hive, op.Name, 0, out type, buf, ref size), "query");
+            Native.Check(Native.RegQueryValueExW(key, op.Name, 0, out type, buf, ref size), "query");
             // A DWORD shorter than 4 bytes falls through and is reported as an unexpected type
             // instead of being misread.
             if (type == Native.REG_DWORD && size >= 4)
@@ -250,7 +250,7 @@ internal sealed class WinRegistry : IRegistry
         }
         finally
         {
-            Native.RegCloseKey(hive);
+            Native.RegCloseKey(key);
         }
     }
 
@@ -262,8 +262,8 @@ internal sealed class WinRegistry : IRegistry
         }
 
         using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
-        var hive = Open(op.Hive, op.Key, KeySetValue, true);
-        if (hive == 0)
+        var key = Open(op.Hive, op.Key, KeySetValue, true);
+        if (key == 0)
         {
             throw new InvalidOperationException("key missing");
         }
@@ -274,19 +274,19 @@ internal sealed class WinRegistry : IRegistry
             {
                 case int i:
                     var bytes = BitConverter.GetBytes(i);
-                    Native.Check(Native.RegSetValueExW(hive, op.Name, 0, Native.REG_DWORD, bytes, 4), "set");
+                    Native.Check(Native.RegSetValueExW(key, op.Name, 0, Native.REG_DWORD, bytes, 4), "set");
                     break;
                 default:
                     // Any non-int value is stored as REG_SZ from its ToString, with the terminator
                     // included in the written length.
                     var data = Encoding.Unicode.GetBytes(op.Value.ToString() + "\0");
-                    Native.Check(Native.RegSetValueExW(hive, op.Name, 0, Native.REG_SZ, data, (uint)data.Length), "set");
+                    Native.Check(Native.RegSetValueExW(key, op.Name, 0, Native.REG_SZ, data, (uint)data.Length), "set");
                     break;
             }
         }
         finally
         {
-            Native.RegCloseKey(hive);
+            Native.RegCloseKey(key);
         }
 
         // The marker is set only after the value has been written and its key handle closed.
@@ -304,15 +304,15 @@ internal sealed class WinRegistry : IRegistry
         }
 
         using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
-        var hive = Open(op.Hive, op.Key, KeySetValue, false);
-        if (hive == 0)
+        var key = Open(op.Hive, op.Key, KeySetValue, false);
+        if (key == 0)
         {
             return;
         }
 
         try
         {
-            int r = Native.RegDeleteValueW(hive, op.Name);
+            int r = Native.RegDeleteValueW(key, op.Name);
             // Deleting a value that is already absent counts as success.
             if (r != Native.ERROR_FILE_NOT_FOUND)
             {
@@ -321,7 +321,7 @@ internal sealed class WinRegistry : IRegistry
         }
         finally
         {
-            Native.RegCloseKey(hive);
+            Native.RegCloseKey(key);
         }
 
         // The marker may only be destroyed when nothing of ours is left in it.

@@ -83,7 +83,7 @@ public static class Auth
             var iter = Int(s, "iterations", 20000);
             // Hex is lowercased, but the stored hash is still compared ignoring case, so either
             // casing in the blob matches.
-            var key = Convert.ToHexString(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(entered, Convert.FromHexString(salt), iter, HashAlgorithmName.SHA256, 32)).ToLowerInvariant();
+            var key = Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(entered, Convert.FromHexString(salt), iter, HashAlgorithmName.SHA256, 32)).ToLowerInvariant();
             if (s["codes"] is JsonArray codes)
             {
                 foreach (var node in codes)
@@ -176,7 +176,7 @@ public static class Scrypt
 
     private static byte[] Pbkdf2(byte[] pass, byte[] salt, int iter, int len)
     {
-        return System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(pass, salt, iter, HashAlgorithmName.SHA256, len);
+        return Rfc2898DeriveBytes.Pbkdf2(pass, salt, iter, HashAlgorithmName.SHA256, len);
     }
 
     private static void RoMix(byte[] B, int off, int N, int r)

@@ -168,12 +168,12 @@ public sealed class Handler
             else if (!string.IsNullOrEmpty(password) && Auth.VerifyAdmin(password, cfg.AdminAuth))
             {
                 // 12h timebox.
-                grant = new Grant { Items = Policy.Items, UntilMs = now() + 12 * 3600 * 1000L };
+                grant = new Grant { Items = Policy.Items, UntilMs = now() + Tokens.MaxUnlockMs };
             }
             else if (!string.IsNullOrEmpty(code ?? password) && Auth.VerifyStaff(code ?? password, cfg.StaffAuth) != null)
             {
                 // Staff code (no session token needed).
-                grant = new Grant { Items = Policy.Items, UntilMs = now() + 12 * 3600 * 1000L };
+                grant = new Grant { Items = Policy.Items, UntilMs = now() + Tokens.MaxUnlockMs };
             }
             else if (!string.IsNullOrEmpty(password) || !string.IsNullOrEmpty(code))
                 return Fail("unlock refused: wrong staff code or admin password");

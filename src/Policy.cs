@@ -35,12 +35,12 @@ public static class Policy
     // while signed in, clear it again (only if unchanged) at login.
     private static readonly (string Hive, string Key, string Name, int Val, string Item)[] Rows =
     [
-        ("user",    POL + @"\Explorer", "NoControlPanel",    1, "controlpanel"),
+        ("user",    EXP, "NoControlPanel",       1, "controlpanel"),
         ("user",    SYS, "DisableTaskMgr",       1, "taskmgr"),
         ("user",    SYS, "DisableRegistryTools", 1, "regedit"),
         ("user",    CMD, "DisableCMD",           2, "cmd"),
         ("user",    SYS, "DisableCMD",           2, "cmd"),
-        ("user",    POL + @"\Explorer", "NoRun",             1, "run"),
+        ("user",    EXP, "NoRun",                1, "run"),
         ("machine", @"Software\Policies\Google\Chrome", "DownloadRestrictions", DownloadRestrictionBlockAll, "downloads"),
         ("machine", @"Software\Policies\Microsoft\Edge", "DownloadRestrictions", DownloadRestrictionBlockAll, "downloads"),
         ("machine", @"Software\Policies\BraveSoftware\Brave", "DownloadRestrictions", DownloadRestrictionBlockAll, "downloads"),

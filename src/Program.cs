@@ -146,7 +146,7 @@ static class Program
     {
         if (string.IsNullOrWhiteSpace(server) || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(password))
         { Console.Error.WriteLine("enroll --server <url> --token <station token> --password <PC admin password>"); return 2; }
-        var acc = Target.Resolve(cfg, new WinAccounts()).Item1;
+        var acc = Target.Resolve(cfg, new WinAccounts()).Acct;
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         var body = new Dictionary<string, string> { ["password"] = password, ["user"] = cfg.UserName, ["sid"] = acc?.Sid };

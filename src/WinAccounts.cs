@@ -21,7 +21,7 @@ internal sealed class WinAccounts : IAccounts
         string sid;
         try
         {
-            sid = ((SecurityIdentifier)new NTAccount(name).Translate(typeof(SecurityIdentifier))).Value;
+            sid = new NTAccount(name).Translate(typeof(SecurityIdentifier)).Value;
         }
         catch (IdentityNotMappedException)
         {
@@ -45,7 +45,7 @@ internal sealed class WinAccounts : IAccounts
         string? name;
         try
         {
-            name = ((NTAccount)new SecurityIdentifier(sid).Translate(typeof(NTAccount))).Value;
+            name = new SecurityIdentifier(sid).Translate(typeof(NTAccount)).Value;
         }
         catch (IdentityNotMappedException)
         {
@@ -91,7 +91,7 @@ internal sealed class WinAccounts : IAccounts
 
         // Only probes whether the SID is already mounted under HKU; this never loads the hive, so
         // the lookup leaves the registry as it found it.
-        bool loaded = Native.RegOpenKeyExW(Native.HKEY_USERS, sid, 8, 1, out nuint hive) == Native.NO_ERROR;
+        bool loaded = Native.RegOpenKeyExW(Native.HKEY_USERS, sid, WinRegistry.OpenLink, WinRegistry.KeyQueryValue, out nuint hive) == Native.NO_ERROR;
         if (loaded)
         {
             Native.RegCloseKey(hive);

@@ -6,11 +6,11 @@ namespace RalleTec.Lock;
 
 internal sealed class WinRegistry : IRegistry
 {
-    private const int KeyQueryValue = 1;
+    internal const int KeyQueryValue = 1;
     private const int KeySetValue = 2;
     private const int KeyCreateSubKey = 4;
     private const int KeyWow64_64Key = 256;
-    private const uint OpenLink = 8;
+    internal const uint OpenLink = 8;
     private const uint RegLink = 6;
 
     private string sid;
@@ -86,12 +86,12 @@ internal sealed class WinRegistry : IRegistry
 
             // Polls 20 times at 250 ms, about 5 seconds in all, before giving up with an error the
             // caller can retry.
-            for (int attempt = 0; attempt < 20; attempt++)
+            for (int attempt = 0; attempt < Hive.LiveHiveRetries; attempt++)
             {
-                Thread.Sleep(250);
+                Thread.Sleep(Hive.LiveHiveRetryMs);
                 if (SidMounted())
                 {
-                    log.Info($"live HKU hive appeared for {sid} after {(attempt + 1) * 250} ms");
+                    log.Info($"live HKU hive appeared for {sid} after {(attempt + 1) * Hive.LiveHiveRetryMs} ms");
                     return new HiveLease(sid, loaded: false, sessions: sessions, userName: userName, log: log);
                 }
             }
@@ -211,7 +211,7 @@ internal sealed class WinRegistry : IRegistry
             throw new UnauthorizedAccessException("value outside allowlist");
         }
 
-        using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
+        using var _ = op.Hive == "user" ? EnterHive() : Noop.Instance;
         var key = Open(op.Hive, op.Key, KeyQueryValue, false);
         if (key == 0)
         {
@@ -261,7 +261,7 @@ internal sealed class WinRegistry : IRegistry
             throw new UnauthorizedAccessException("value outside allowlist");
         }
 
-        using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
+        using var _ = op.Hive == "user" ? EnterHive() : Noop.Instance;
         var key = Open(op.Hive, op.Key, KeySetValue, true);
         if (key == 0)
         {
@@ -303,7 +303,7 @@ internal sealed class WinRegistry : IRegistry
             throw new UnauthorizedAccessException("value outside allowlist");
         }
 
-        using var _ = op.Hive == "user" ? EnterHive() : (IDisposable)Noop.Instance;
+        using var _ = op.Hive == "user" ? EnterHive() : Noop.Instance;
         var key = Open(op.Hive, op.Key, KeySetValue, false);
         if (key == 0)
         {
